@@ -47,7 +47,6 @@ namespace Wand.App.TrainerHost.Tests
             Assert.Equal(1, code);
             Assert.StartsWith($"Failed to wait on process {pid}:", err);
         }
-    
         [Fact]
         public void WaitsUntilProcessExits()
         {
